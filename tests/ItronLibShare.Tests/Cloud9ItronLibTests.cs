@@ -3,6 +3,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Xunit;
 
 // The library keeps its answer in static fields: one test at a time.
@@ -100,10 +101,26 @@ namespace ItronLibShare.Tests
         [Fact]
         public void KeyedCardGivesAccountNumberAndExpiryDate()
         {
-            JObject card = ReadCard(Open("M6", "CardType=4", "CardNo=" + Pan, "CardexpiryDate=2212"), "5", "Sale");
+            Cloud9ItronLib itron = Open("M6", "CardType=4", "CardNo=" + Pan, "CardexpiryDate=2212");
+            itron.processSwipeCard("5", "Sale");
+            // the terminal answers before the caller starts to wait: the answer is kept
+            Thread.Sleep(1000);
+            var (status, msg) = Read(itron, 2);
+            Assert.Equal(0, status);
+            JObject card = JObject.Parse(msg);
             Assert.Equal(Pan, (string)card["AccountNum"]);
             Assert.Equal("2212", (string)card["ExpDate"]);
             Assert.Equal("Manual", (string)card["EntryModel"]);
+        }
+
+        [Fact]
+        public void ContactlessCardWithNoTracksAndNoCvmResultsIsRead()
+        {
+            JObject card = ReadCard(Open("M6", "CardType=3", "IcTracks=5A085413330089010012"), "5", "Sale");
+            Assert.Equal("5413330089010012", (string)card["EMV5A"]);
+            Assert.Null(card["EMV1001"]);
+            Assert.Equal("ChipContactless", (string)card["EntryModel"]);
+            Assert.DoesNotContain("5413330089010012", File.ReadAllText(LogFile));
         }
 
         [Fact]
@@ -140,10 +157,15 @@ namespace ItronLibShare.Tests
         public void LogHoldsTheCallsWithTheCardNumberMasked()
         {
             ReadCard(Open("M6", "CardType=1", Track2, ChipData), "1", "Sale");
+            ReadCard(Open("I9", "CardType=0", "Track1=B" + Pan + "^TEST/CARD^2212201"), "1", "Sale");
             string log = File.ReadAllText(LogFile);
             Assert.Contains("processSwipeCard: amount=1, TransType=Sale", log);
-            Assert.Contains("onReadCard\t Track2: 476173******0119D", log);
-            Assert.DoesNotContain(Pan, log);
+            Assert.Contains("onReadCard\t Track2: ******0119\t", log);
+            Assert.Contains("onReadCard\t Track1: ******0119\t", log);
+            Assert.DoesNotContain("9001010", log);
+            Assert.DoesNotContain("22122011143804400000", log);
+            Assert.DoesNotContain("TEST/CARD", log);
+            Assert.DoesNotContain("5F2403221231", log);
         }
     }
 }

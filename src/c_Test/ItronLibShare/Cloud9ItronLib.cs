@@ -24,7 +24,7 @@ namespace ItronLibShare
         private M6PlusController m6Controller;
 
         private static StringBuilder readMsg;
-        private static READ_STATUS readStatus;
+        private static READ_STATUS readStatus = READ_STATUS.Status_Wait;
         private static string ldeviceType;
         //选一个函数回调
         private TerminalInfoListstener mTerminalInfoListstener;
@@ -97,7 +97,6 @@ namespace ItronLibShare
             LocalLogger("getReadMsg");
             int timeoutTemp = timeout * 1000;
             int interval = 100;
-            readStatus = READ_STATUS.Status_Wait;
             
             while ( (READ_STATUS.Status_Wait == readStatus)  && ( 0 < timeoutTemp) )
             {
@@ -105,14 +104,17 @@ namespace ItronLibShare
                 timeoutTemp = timeoutTemp - interval;
             }
 
-            if (timeoutTemp <= 0)
+            if (READ_STATUS.Status_Wait == readStatus)
             {
                 readStatus = READ_STATUS.Status_TimeOut;
             }
 
             msg = readMsg;
-            LocalLogger("Return Status:" + readStatus.ToString());
-            return (int) readStatus;
+            READ_STATUS status = readStatus;
+            //each answer is read once: the next one is waited for
+            readStatus = READ_STATUS.Status_Wait;
+            LocalLogger("Return Status:" + status.ToString());
+            return (int) status;
         }
 
         public void getTerminalInfo()

@@ -321,7 +321,7 @@ namespace ItronLibShare
                     string track1 = cardInfo.Track1;
                     retObj.Add("Track1", track1);
                     markedCardNum = cardInfo.CardNo.Remove(cardInfo.CardNo.Length - 4, 4).Remove(0,6);
-                    sb.Append("\t Track1: " + track1.Replace(markedCardNum, "******"));
+                    sb.Append("\t Track1: " + maskCardNo(cardInfo.CardNo));
                 }
                 if (cardInfo.Track2 != null)
                 {
@@ -329,13 +329,13 @@ namespace ItronLibShare
                     retObj.Add("Track2", track2.Replace('D', '='));
                     markedCardNum = cardInfo.CardNo.Remove(cardInfo.CardNo.Length - 4, 4).Remove(0, 6);
                     
-                    sb.Append("\t Track2: " + track2.Replace(markedCardNum, "******"));
+                    sb.Append("\t Track2: " + maskCardNo(cardInfo.CardNo));
                 }
 
                 if (cardInfo.IcTracks != null && cardInfo.IcTracks.Length != 0)
                 {
                     string icTracks = Util.BinToHex(cardInfo.IcTracks);
-                    Cloud9ItronLib.LocalLogger("tags： " + icTracks.Replace(markedCardNum, "******"));
+                    Cloud9ItronLib.LocalLogger("tags： " + cardInfo.IcTracks.Length + " bytes");
                     if (icTracks != null && icTracks.Length != 0)
                     {
                         System.Collections.Generic.List<TlvData> icTags = Field55Test.parseFiled55Data(icTracks);
@@ -350,7 +350,7 @@ namespace ItronLibShare
                             }
                         }
 
-                        string tagCardTypeValue = retObj.GetValue("EMV9F34").ToString();
+                        string tagCardTypeValue = retObj.GetValue("EMV9F34")?.ToString() ?? "";
                         if (tagCardTypeValue.StartsWith("1F"))
                         {
                             retObj.Add("EMV1001", "30");
