@@ -20,7 +20,7 @@ namespace ItronLibShare
     public class Cloud9ItronLib
     {       
         private static Logger logger = Logger.greateInstance();   
-        private I9Controller sdkController;
+        private I9Controller i9Controller;
         private M6PlusController m6Controller;
 
         private static StringBuilder readMsg;
@@ -43,7 +43,7 @@ namespace ItronLibShare
         public Cloud9ItronLib()
         {          
             mTerminalInfoListstener = new TerminalInfoListstenerCall();
-            sdkController = I9Controller.GetInstance(mTerminalInfoListstener);
+            i9Controller = I9Controller.GetInstance(mTerminalInfoListstener);
             m6Controller = M6PlusController.GetInstance(mTerminalInfoListstener);
             logger.setLog(false);
             logger.saveFile(false);
@@ -57,7 +57,7 @@ namespace ItronLibShare
             {
                 ldeviceType = deviceType;                
                 if (ldeviceType.Contains("I9"))
-                    ret = sdkController.openPort(portName, baudRate);
+                    ret = i9Controller.openPort(portName, baudRate);
                 else
                     ret = m6Controller.openPort(portName, baudRate);
             }
@@ -73,7 +73,7 @@ namespace ItronLibShare
         {
             LocalLogger("close");
             if (ldeviceType.Contains("I9"))
-                sdkController.close();
+                i9Controller.close();
             else
                 m6Controller.close();
         }
@@ -84,7 +84,7 @@ namespace ItronLibShare
             LocalLogger("stopTrade");
             if (ldeviceType.Contains("I9"))
             {
-                sdkController.stopTrade();
+                i9Controller.stopTrade();
             }
             else
             {
@@ -95,13 +95,13 @@ namespace ItronLibShare
         public int getReadMsg(out StringBuilder msg, int timeout)
         {
             LocalLogger("getReadMsg");
-            int timeoutTemp = timeout * 1000;
+            int timeLeft = timeout * 1000;
             int interval = 100;
             
-            while ( (READ_STATUS.Status_Wait == readStatus)  && ( 0 < timeoutTemp) )
+            while ( (READ_STATUS.Status_Wait == readStatus)  && ( 0 < timeLeft) )
             {
                 Thread.Sleep(interval);
-                timeoutTemp = timeoutTemp - interval;
+                timeLeft = timeLeft - interval;
             }
 
             if (READ_STATUS.Status_Wait == readStatus)
@@ -122,7 +122,7 @@ namespace ItronLibShare
             LocalLogger("getTerminalInfo");
             if (ldeviceType.Contains("I9"))
             {
-                sdkController.GetTerminalInfo();
+                i9Controller.GetTerminalInfo();
             }
             else
             {
@@ -137,7 +137,7 @@ namespace ItronLibShare
             LocalLogger("processSwipeCard: amount=" + amount + ", TransType=" + tranType);
             if (ldeviceType.Contains("I9"))
             {
-                i9processSwipeCard(amount);
+                i9ProcessSwipeCard(amount);
             }
             else
             {
@@ -145,7 +145,7 @@ namespace ItronLibShare
             }
         }
 
-        private void m6ProcessSwipeCard(string amount, string tranSale)
+        private void m6ProcessSwipeCard(string amount, string tranType)
         {
             StringBuilder _1f01 = new StringBuilder();
             _1f01.Append(TradeTag.TAG_1F01).Append("01").Append("70");
@@ -172,11 +172,11 @@ namespace ItronLibShare
             tagInfo.Append("9A").Append("03").Append(dateTime.Substring(2, 6));
             tagInfo.Append("9F21").Append("03").Append(dateTime.Substring(8));
             tagInfo.Append("5F2A").Append("02").Append("0840");
-            if (tranSale == "Refund")
+            if (tranType == "Refund")
             {
                 tagInfo.Append("9C").Append("01").Append("20");
             }
-            else if (tranSale == "Inquiry")
+            else if (tranType == "Inquiry")
             {
                 tagInfo.Append("9C").Append("01").Append("31");
             } else
@@ -196,7 +196,7 @@ namespace ItronLibShare
 
         }
 
-        private void i9processSwipeCard(string amount)
+        private void i9ProcessSwipeCard(string amount)
         {
             StringBuilder _1f01 = new StringBuilder();
             _1f01.Append(TradeTag.TAG_1F01).Append("01").Append("71");
@@ -247,7 +247,7 @@ namespace ItronLibShare
                        
             msg.Append(_1f01).Append(_1f04).Append(_1f02).Append(_1f03).Append(_1f07).Append(_1f09).Append(_1f08).Append(_1f0A);
             LocalLogger(msg.ToString());
-            sdkController.startEmvProcess(50, Util.HexToBin(msg.ToString()));
+            i9Controller.startEmvProcess(50, Util.HexToBin(msg.ToString()));
         }
     }
 }
