@@ -226,18 +226,15 @@ namespace ItronLibShare
             string status = "00";
 
     
-            StringBuilder tagInfo = new StringBuilder();
-            String taginfo_str = TradeTag.TAG_9C + "01" + status + TradeTag.TAG_9F1A + "02" + country + TradeTag.TAG_5F2A + "02" + currency;
-            tagInfo.Append(taginfo_str);
+            string tagInfo = TradeTag.TAG_9C + "01" + status + TradeTag.TAG_9F1A + "02" + country + TradeTag.TAG_5F2A + "02" + currency;
             StringBuilder _1f09 = new StringBuilder();
-            _1f09.Append(TradeTag.TAG_1F09).Append("0D").Append(tagInfo.ToString());
+            _1f09.Append(TradeTag.TAG_1F09).Append("0D").Append(tagInfo);
 
 
-            string amt =  amount;
-            string strLength = Util.toHexString(amt.Length);
+            string strLength = Util.toHexString(amount.Length);
             StringBuilder _1f08 = new StringBuilder();
             
-            _1f08.Append(TradeTag.TAG_1F08).Append(strLength).Append(Util.strToAcsII(amt));
+            _1f08.Append(TradeTag.TAG_1F08).Append(strLength).Append(Util.strToAcsII(amount));
 
             StringBuilder _1f0A = new StringBuilder();
             _1f0A.Append(TradeTag.TAG_1F0A).Append("02").Append("3839");

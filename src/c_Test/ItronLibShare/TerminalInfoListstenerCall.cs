@@ -295,7 +295,7 @@ namespace ItronLibShare
                         Array.Copy(cardInfo.OriginalTrack, 0, track1, 0, track1Len);
 
                         cardInfo.Track1 = Encoding.ASCII.GetString(track1);
-                        cardInfo.CardNo = cardInfo.Track1.Split(Convert.ToChar('^'))[0].Remove(0, 1);
+                        cardInfo.CardNo = cardInfo.Track1.Split('^')[0].Remove(0, 1);
                     }
 
                     if (track2Len > 0)
@@ -312,21 +312,19 @@ namespace ItronLibShare
                         byte[] track2 = new byte[track2Bin];
                         Array.Copy(cardInfo.OriginalTrack, track1Len, track2, 0, track2Bin);
                         cardInfo.Track2 = Util.BinToHex(track2).Substring(0, track2Len);
-                        cardInfo.CardNo = cardInfo.Track2.Split(Convert.ToChar('D'))[0];
+                        cardInfo.CardNo = cardInfo.Track2.Split('D')[0];
                     }
                 }
 
                 if (cardInfo.Track2 == null && cardInfo.Track1 != null)
                 {
-                    string track1 = cardInfo.Track1;
-                    retObj.Add("Track1", track1);
+                    retObj.Add("Track1", cardInfo.Track1);
                     markedCardNum = cardInfo.CardNo.Remove(cardInfo.CardNo.Length - 4, 4).Remove(0,6);
                     sb.Append("\t Track1: " + maskCardNo(cardInfo.CardNo));
                 }
                 if (cardInfo.Track2 != null)
                 {
-                    string track2 = cardInfo.Track2;
-                    retObj.Add("Track2", track2.Replace('D', '='));
+                    retObj.Add("Track2", cardInfo.Track2.Replace('D', '='));
                     markedCardNum = cardInfo.CardNo.Remove(cardInfo.CardNo.Length - 4, 4).Remove(0, 6);
                     
                     sb.Append("\t Track2: " + maskCardNo(cardInfo.CardNo));
@@ -346,7 +344,7 @@ namespace ItronLibShare
                             string tagName = "EMV" + data.Tag;
                             if (!retObj.ContainsKey(tagName))
                             {
-                                retObj.Add("EMV" + data.Tag, data.Value);
+                                retObj.Add(tagName, data.Value);
                             }
                         }
 

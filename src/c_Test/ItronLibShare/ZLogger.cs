@@ -56,10 +56,10 @@ namespace ItronLibSahreLog
                 return;
             }
 
-            string[] localStringArray = new string[] {  System.DateTime.Now.ToString("hh:mm:ss") + " " + logType.ToString() + ": " + context };
+            string[] lines = new string[] {  System.DateTime.Now.ToString("hh:mm:ss") + " " + logType.ToString() + ": " + context };
                 try
                 {
-                    File.AppendAllLines(fileName, localStringArray);
+                    File.AppendAllLines(fileName, lines);
                 } catch(Exception e)
                 {
                     Console.WriteLine("write log failed." + e.ToString());
